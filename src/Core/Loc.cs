@@ -1,5 +1,4 @@
 using System.Globalization;
-using Bralalin.Windows.Core.Infrastructure;
 
 namespace Bralalin.Windows.Core;
 

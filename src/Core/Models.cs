@@ -56,3 +56,6 @@ public sealed record QuotaChannel(
     bool Available,
     int Limit = 1,
     int Remaining = 0);
+
+/// <summary>Reply without a body.</summary>
+public sealed record Unit;

@@ -67,3 +67,36 @@ public sealed record ReportData(
     [property: JsonPropertyName("performance")]  Performance? Performance,
     [property: JsonPropertyName("pages")]        List<PageRow> Pages,
     [property: JsonPropertyName("ai")]           AiSection? Ai);
+
+public sealed record Category(
+    [property: JsonPropertyName("id")]    string Id,
+    [property: JsonPropertyName("name")]  string Name,
+    [property: JsonPropertyName("score")] int? Score);
+
+public sealed record Issue(
+    [property: JsonPropertyName("id")]       string Id,
+    [property: JsonPropertyName("category")] string Category,
+    [property: JsonPropertyName("severity")] string Severity,
+    [property: JsonPropertyName("title")]    string Title,
+    [property: JsonPropertyName("why")]      string Why,
+    [property: JsonPropertyName("fix")]      string Fix,
+    [property: JsonPropertyName("evidence")] string? Evidence,
+    [property: JsonPropertyName("pages")]    List<string>? Pages);
+
+public sealed record PassedCheck(
+    [property: JsonPropertyName("title")] string Title);
+
+public sealed record Performance(
+    [property: JsonPropertyName("lighthouse")]    Dictionary<string, double?>? Lighthouse,
+    [property: JsonPropertyName("lab")]           Dictionary<string, string?>? Lab,
+    [property: JsonPropertyName("opportunities")] List<Opportunity>? Opportunities,
+    [property: JsonPropertyName("error")]         string? Error);
+
+public sealed record Opportunity(
+    [property: JsonPropertyName("title")]      string Title,
+    [property: JsonPropertyName("savings_ms")] double? SavingsMs);
+
+public sealed record PageRow(
+    [property: JsonPropertyName("url")]    string Url,
+    [property: JsonPropertyName("status")] int? Status,
+    [property: JsonPropertyName("words")]  int? Words);

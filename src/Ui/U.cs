@@ -26,13 +26,13 @@ public static class U
     /// brush names a resource key, not a colour.
     /// </summary>
     public static TextBlock Text(string text, double size = 14, string brush = "TextBrush",
-        FontWeight? weight = null, bool selectable = false) => new()
+        FontWeight? fontWeight = null, bool selectable = false, bool wrap = true) => new()
     {
         Text = text,
         FontSize = size,
         Foreground = B(brush),
-        FontWeight = weight ?? FontWeights.Normal,
-        TextWrapping = TextWrapping.Wrap,
+        FontWeight = fontWeight ?? FontWeights.Normal,
+        TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
         IsTextSelectionEnabled = selectable
     };
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Bralalin.Windows.Components;
 using Bralalin.Windows.Core;
 using Bralalin.Windows.Ui;
 using Microsoft.UI.Dispatching;
@@ -10,7 +9,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using Windows.System;
+using VirtualKey = Windows.System.VirtualKey;
 
 namespace Bralalin.Windows.Views;
 
