@@ -114,7 +114,8 @@ public static partial class Api
                 SecureStore.State.InstallId = Guid.NewGuid().ToString();
                 SecureStore.Save();
             }
-            var apps = SystemInfo.InstalledApps();
+            // The installed-app list goes only with the user's consent; null leaves it out.
+            var apps = Policies.Accepted("app_scan") ? SystemInfo.InstalledApps() : null;
             using var req = new HttpRequestMessage(HttpMethod.Post, Url("/installs"))
             {
                 Content = JsonBody(new

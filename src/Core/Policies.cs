@@ -10,7 +10,10 @@ public static class Policies
 {
     public sealed record Policy(string Id, int Version, bool Required);
 
-    public static readonly Policy[] All = [];
+    /// <summary>
+    /// app_scan: optional consent to send the installed-app list with the install report.
+    /// </summary>
+    public static readonly Policy[] All = [new("app_scan", 1, false)];
 
     /// <summary>
     /// Accepted when the stored revision is equal or higher; a policy with no stored entry counts
