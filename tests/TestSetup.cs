@@ -18,5 +18,6 @@ internal static class TestSetup
         var dir = Path.Combine(Path.GetTempPath(), "bralalin-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(dir, true); } catch (IOException) { } };
     }
 }
