@@ -4,7 +4,7 @@ using Xunit;
 namespace Bralalin.Windows.Tests;
 
 [Collection("api")]
-public sealed class ApiAuthTests
+public sealed class ApiAuthTests(ApiFixture api)
 {
     [Fact]
     public async Task Sign_up_signs_in_and_sign_out_signs_out()
@@ -52,11 +52,20 @@ public sealed class ApiAuthTests
         Api.SessionExpired += OnExpired;
         try
         {
+            // A refresh lost to the network is a network error and keeps the session.
+            SecureStore.State.AccessToken = "broken";
+            api.DropRefresh = true;
+            Assert.True((await Assert.ThrowsAsync<ApiException>(Api.Profile)).IsNetwork);
+            Assert.True(Api.IsSignedIn);
+            api.DropRefresh = false;
+            Assert.NotNull(await Api.Profile());
+            Assert.Equal(0, expired);
+
             SecureStore.State.AccessToken = "broken";
             SecureStore.State.RefreshToken = "broken";
             Assert.Equal(401, (await Assert.ThrowsAsync<ApiException>(Api.Profile)).Status);
         }
-        finally { Api.SessionExpired -= OnExpired; }
+        finally { Api.SessionExpired -= OnExpired; api.DropRefresh = false; }
         Assert.False(Api.IsSignedIn);
         Assert.Equal(1, expired);
     }

@@ -21,11 +21,18 @@ public sealed class ApiFixture : IAsyncLifetime
     public ApiServer.State State => Server.Services.GetRequiredService<ApiServer.State>();
     public WebApplication Site { get; }
     public string SiteUrl => Site.Urls.First();
+    /// <summary>While set, the server drops the connection of each token refresh.</summary>
+    public bool DropRefresh { get; set; }
 
     public ApiFixture()
     {
         var builder = WebApplication.CreateBuilder();
         builder.Logging.ClearProviders();
+        Server.Use(async (c, next) =>
+        {
+            if (DropRefresh && c.Request.Path == "/auth/refresh") c.Abort();
+            else await next();
+        });
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         Site = builder.Build();
         // Over plain HTTP, without a meta description and with two H1s: only the title check passes.

@@ -361,7 +361,7 @@ public static partial class Api
             SecureStore.ClearSession();
             SessionExpired?.Invoke();
         }
-        if (!resp.IsSuccessStatusCode) throw await ToError(resp);
+        if (!resp.IsSuccessStatusCode) { using (resp) throw await ToError(resp); }
         return resp;
     }
 
@@ -466,7 +466,9 @@ public static partial class Api
             Store(t);
             return true;
         }
-        catch (HttpRequestException) { return false; }
+        // A network failure is no verdict on the session: it surfaces as a network error and the
+        // tokens stay.
+        catch (HttpRequestException ex) { throw new ApiException(0, Loc.T("err.network"), null, null, ex); }
         finally { RefreshGate.Release(); }
     }
 

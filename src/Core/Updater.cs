@@ -50,8 +50,9 @@ public static class Updater
             }
         }
 
-        await using var chk = File.OpenRead(path);
-        var digest = await SHA256.HashDataAsync(chk);
+        // Closed once hashed, so a rejected file can be deleted.
+        byte[] digest;
+        await using (var chk = File.OpenRead(path)) digest = await SHA256.HashDataAsync(chk);
         // ToHexString yields uppercase, so the comparison ignores case.
         if (!string.Equals(Convert.ToHexString(digest), info.Sha256, StringComparison.OrdinalIgnoreCase))
         { TryDelete(path); throw new InvalidOperationException("hash"); }

@@ -126,15 +126,15 @@ public sealed class ShellView : UserControl, IDisposable
     {
         await U.Busy(null, async () =>
         {
-            // From the run-key logon, the network often comes up a few seconds after the app — retry the
-            // profile briefly rather than dropping to a half-loaded shell over the network error.
-            for (int attempt = 0; Startup.IsStartupLaunch && attempt < 24; attempt++)
-            {
-                try { Me = await Api.Profile(); break; }
-                catch (ApiException e) when (e.IsNetwork) { await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(5)); }
-            }
             try
             {
+                // From the run-key logon, the network often comes up a few seconds after the app — retry the
+                // profile briefly rather than dropping to a half-loaded shell over the network error.
+                for (int attempt = 0; Startup.IsStartupLaunch && attempt < 24; attempt++)
+                {
+                    try { Me = await Api.Profile(); break; }
+                    catch (ApiException e) when (e.IsNetwork) { await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(5)); }
+                }
                 // ??= skips the request when the retry loop already succeeded. On a normal launch
                 // this is the only fetch.
                 Me ??= await Api.Profile();
