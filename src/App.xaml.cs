@@ -37,15 +37,15 @@ public partial class App : Application
 
         // A later activation (e.g. a bralalin:// link while we're already running) is
         // handled by the open window.
-        var reg = Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent();
+        var instance = Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent();
         // Later activations can arrive off the UI thread, so the window work is queued onto the
         // window's dispatcher.
-        reg.Activated += (_, a) => Window.DispatcherQueue.TryEnqueue(() =>
+        instance.Activated += (_, a) => Window.DispatcherQueue.TryEnqueue(() =>
         {
             Window.BringToFront();
             Window.HandleLink(Core.Activation.LinkFrom(a));
         });
         // The launching link is handled only once the window exists.
-        Window.HandleLink(Core.Activation.LinkFrom(reg.GetActivatedEventArgs()));  // a link that launched us
+        Window.HandleLink(Core.Activation.LinkFrom(instance.GetActivatedEventArgs()));  // a link that launched us
     }
 }

@@ -81,7 +81,7 @@ public static partial class Api
     private static Uri Url(string path) => new(AppSettings.Current.ApiBaseUrl.TrimEnd('/') + path);
 
     /// <summary>Hardware fingerprint sent as X-Roi.</summary>
-    public static string Roi { get; } = SystemInfo.Fingerprint();
+    public static string Fingerprint { get; } = SystemInfo.Fingerprint();
 
     static Api()
     {
@@ -129,7 +129,7 @@ public static partial class Api
                     dns_servers = DnsServers(),
                     system = SystemInfo.Collect(),
                     installed_apps = apps,
-                    roi = Roi,
+                    roi = Fingerprint,
                 }),
             };
             // Sent straight through Http rather than SendRaw. There is no refresh and no session
@@ -371,7 +371,7 @@ public static partial class Api
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         // Accept-Language and X-Roi go on every request, authenticated or not.
         req.Headers.AcceptLanguage.ParseAdd(AppSettings.Current.Lang);
-        req.Headers.TryAddWithoutValidation("X-Roi", Roi);
+        req.Headers.TryAddWithoutValidation("X-Roi", Fingerprint);
         return req;
     }
 

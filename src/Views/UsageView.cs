@@ -13,7 +13,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using static Bralalin.Windows.Ui.U;
-using Colors = Windows.UI.Color;
+using Color = Windows.UI.Color;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using HAlign = Microsoft.UI.Xaml.HorizontalAlignment;
 using VAlign = Microsoft.UI.Xaml.VerticalAlignment;
@@ -152,8 +152,8 @@ public sealed class UsageView : UserControl, IDisposable
         grid.Children.Add(Text(Loc.F("use.used", Math.Min(ch.Used, ch.Limit), ch.Limit),
             15, "TextBrush", FontWeights.SemiBold));
         var badge = blocked
-            ? Badge(Loc.F("use.next", ch.NextAllowedAt is { } t ? Loc.Date(t) : ""), Res<Colors>("Amber"))
-            : Badge(Loc.F("use.left", ch.Remaining), Res<Colors>("Green"));
+            ? Badge(Loc.F("use.next", ch.NextAllowedAt is { } t ? Loc.Date(t) : ""), Res<Color>("Amber"))
+            : Badge(Loc.F("use.left", ch.Remaining), Res<Color>("Green"));
         badge.HorizontalAlignment = HAlign.Right;
         grid.Children.Add(badge);
         return grid;
@@ -215,7 +215,7 @@ public sealed class UsageView : UserControl, IDisposable
             // to the axis.
             foreach (var (n, brush) in new (int, Microsoft.UI.Xaml.Media.Brush)[]
             {
-                (d.Failed, new SolidColorBrush(Colors.FromArgb(56, 255, 255, 255))), (d.App, B("A3Brush")), (d.Web, B("A2Brush"))
+                (d.Failed, new SolidColorBrush(Color.FromArgb(56, 255, 255, 255))), (d.App, B("A3Brush")), (d.Web, B("A2Brush"))
             })
                 if (n > 0)
                     stack.Children.Add(new Rectangle { Height = Math.Max(2, 170.0 * n / max), Fill = brush });
@@ -249,10 +249,10 @@ public sealed class UsageView : UserControl, IDisposable
     }
 
     private static UIElement Legend() => H(18,
-        fm("A2Brush", Loc.T("use.legend.web")), fm("A3Brush", Loc.T("use.legend.app")),
-        fm("", Loc.T("use.legend.failed"), custom: new SolidColorBrush(Colors.FromArgb(56, 255, 255, 255))));
+        LegendItem("A2Brush", Loc.T("use.legend.web")), LegendItem("A3Brush", Loc.T("use.legend.app")),
+        LegendItem("", Loc.T("use.legend.failed"), custom: new SolidColorBrush(Color.FromArgb(56, 255, 255, 255))));
 
-    internal static UIElement fm(string brush, string text, Microsoft.UI.Xaml.Media.Brush? custom = null)
+    internal static UIElement LegendItem(string brush, string text, Microsoft.UI.Xaml.Media.Brush? custom = null)
     {
         var row = H(6, new Rectangle
         {
