@@ -44,8 +44,7 @@ public sealed class ReportWatcher : IDisposable
     {
         try
         {
-            var settings = AppSettings.Current;
-            settings.PendingReports = [.. _watching];
+            AppSettings.Current.PendingReports = [.. _watching];
             AppSettings.Current.Save();
         }
         catch (System.IO.IOException) { /* memoria accessoria: nessun errore da mostrare */ }

@@ -97,7 +97,7 @@ public static class SystemInfo
             Safe(() => Environment.MachineName),
         };
         // Missing values become empty strings, keeping each attribute in its position.
-        var raw = string.Join("\n", System.Linq.Enumerable.Select(parts, p => p ?? ""));
+        var raw = string.Join("\n", parts.Select(p => p ?? ""));
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(raw))).ToLowerInvariant();
     }
 
@@ -128,7 +128,7 @@ public static class SystemInfo
         ReadUninstall(RegistryHive.CurrentUser, RegistryView.Default, found);
         // Sorted by name, at most 1000 entries.
         return [.. found.Values.OrderBy(a => a.Item1, StringComparer.OrdinalIgnoreCase).Take(1000)
-            .Select(a => (object)new { name = a.Item1, version = a.Item2, publisher = a.Item3 })];
+            .Select(a => new { name = a.Item1, version = a.Item2, publisher = a.Item3 })];
     }
 
     static void ReadUninstall(RegistryHive hive, RegistryView view, Dictionary<string, (string, string, string)> into)

@@ -89,7 +89,7 @@ public static class U
             });
             // Every child must be a FrameworkElement or this cast throws. A null child is not
             // skipped, unlike in V and H.
-            var child = (FrameworkElement)(object)children[i];
+            var child = (FrameworkElement)children[i];
             // Keeps a leading icon level with the first line when the label wraps, rather than
             // centred on the whole block.
             if (!fill) child.VerticalAlignment = VerticalAlignment.Top;
@@ -128,7 +128,7 @@ public static class U
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             // Same FrameworkElement rule as Row. Equal star widths split what is left after
             // spacing: 3 children, spacing 20, width 620 gives (620 - 40) / 3 ≈ 193 each.
-            Grid.SetColumn((FrameworkElement)(object)children[i], i);
+            Grid.SetColumn((FrameworkElement)children[i], i);
             grid.Children.Add(children[i]);
         }
         return grid;

@@ -71,7 +71,7 @@ public sealed class OverviewView : UserControl, IDisposable
         Grid.SetColumn(_lang, 1); row.Children.Add(_lang);
         Grid.SetColumn(_go, 2); row.Children.Add(_go);
         Content = U.Page(U.V(22,
-            (FrameworkElement)U.V(4, U.Title(Loc.F("ov.hello", shell.Me?.DisplayName ?? "")), U.Muted(Loc.T("ov.sub"), 15)),
+            U.V(4, U.Title(Loc.F("ov.hello", shell.Me?.DisplayName ?? "")), U.Muted(Loc.T("ov.sub"), 15)),
             new Border
             {
                 Style = U.S("Card"), Background = U.B("BrandGradientSoft"), BorderBrush = U.B("BorderStrongBrush"),

@@ -108,8 +108,7 @@ public sealed class ReportView : UserControl, IDisposable
 
     private UIElement Progress(ReportOut r)
     {
-        double pct = 18;
-        return U.Card(U.H(pct,
+        return U.Card(U.H(18,
             new ProgressRing { IsActive = true, Width = 44, Height = 44 },
             U.V(4, U.Section(Loc.Status(r.Status)), U.Muted(r.Status == "queued" && r.QueuePosition is int p
                 ? Loc.F("rep.queue", p) : Loc.T("rep.working"), 14))), 22);
@@ -207,7 +206,7 @@ public sealed class ReportView : UserControl, IDisposable
                 U.Badge(Loc.Severity(p.Priority), U.SeverityColor(p.Priority)),
                 U.Text(p.Title, 15, "TextBrush", Microsoft.UI.Text.FontWeights.SemiBold));
             var body = U.V(12,
-                (UIElement)Labeled(Loc.T("rep.why"), p.Why),
+                Labeled(Loc.T("rep.why"), p.Why),
                 Labeled(Loc.T("rep.action"), p.Action),
                 Labeled(Loc.T("rep.depends"), p.DependsOn),
                 Labeled(Loc.T("rep.failure"), p.FailureSignal),

@@ -18,7 +18,7 @@ public sealed class SettingsView : UserControl
             lang.Items.Add(new ComboBoxItem { Content = name, Tag = tag });
         // FindIndex gives -1 when the stored language is not in the list, which leaves the combo
         // box with nothing selected.
-        lang.SelectedIndex = Array.FindIndex(Loc.Languages, l => l.Item1 == s.Lang);
+        lang.SelectedIndex = Array.FindIndex(Loc.Languages, l => l.Code == s.Lang);
         var save = U.Brand(Loc.T("set.save"), async () =>
         {
             // With nothing selected the current language is kept, so changed stays false and only

@@ -254,12 +254,11 @@ public sealed class UsageView : UserControl, IDisposable
 
     internal static UIElement LegendItem(string brush, string text, Microsoft.UI.Xaml.Media.Brush? custom = null)
     {
-        var row = H(6, new Rectangle
+        return H(6, new Rectangle
         {
             Width = 10, Height = 10, RadiusX = 3, RadiusY = 3,
             Fill = custom ?? B(brush), VerticalAlignment = VAlign.Center
         }, Muted(text, 13));
-        return row;
     }
 
     private static UIElement Totals(UsageTotals t)
